@@ -1,0 +1,6 @@
+public enum GameMode
+{
+    Classic,
+    Arcade,
+    Quest
+}

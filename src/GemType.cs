@@ -1,0 +1,8 @@
+public enum GemType
+{
+    regular,
+    stone,
+    bomb,
+    coinPouch,
+    gemStone
+}

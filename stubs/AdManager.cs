@@ -1,0 +1,36 @@
+// Stand-in for the game's ad manager (an ad service, not rebuilt): no ad is shown. It keeps whether
+// a banner would show, and no rewarded ad is ready unless a test says so.
+using UnityEngine;
+
+public class AdManager : MonoBehaviour
+{
+    public static AdManager instance;
+
+    public bool bannerShowing;
+    public bool rewardedAdReady;
+
+    void Awake()
+    {
+        instance = this;
+    }
+
+    public void RequestBanner()
+    {
+        bannerShowing = true;
+    }
+
+    public void DestroyBanner()
+    {
+        bannerShowing = false;
+    }
+
+    public void RemoveAds()
+    {
+        bannerShowing = false;
+    }
+
+    public bool RewardedAdIsReady()
+    {
+        return rewardedAdReady;
+    }
+}

@@ -1,0 +1,99 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// The rules that the jobs rest on, where a fault would hide.
+/// </summary>
+public class RuleTests : GameTest
+{
+    [Fact]
+    public void StonesStopAGroupAndSpecialGemsNeverFormOne()
+    {
+        scene.StartGame(GameMode.Classic);
+        SetBoard(With(NoMatch5, 4, "111S1"));
+        GemManager pastTheStone = board.gemsOnBoard[4, 0];
+
+        scene.Tap(1, 0);
+
+        Assert.Equal(2, board.score);
+        Assert.Same(pastTheStone, board.gemsOnBoard[4, 0]);
+        Assert.Equal(0, Count(g => g.gemType == GemType.stone));
+
+        SetBoard("SSS23", "BBB45", "GGG12", "CCC51", "12345");
+
+        for (int y = 1; y < 5; y++)
+        {
+            scene.Tap(1, y);
+        }
+
+        Assert.Equal(2, board.score);
+        Assert.Equal(3, Count(g => g.gemType == GemType.gemStone));
+    }
+
+    [Fact]
+    public void QuestTargetCountsOnlyItsOwnColourAndCompletesOnce()
+    {
+        PlayerPrefs.SetInt("questLevel", 2);
+        Restart();
+        PlayQuest(2);
+
+        SetBoard(With(NoMatch5, 4, "22245"));
+        scene.Tap(1, 0);
+
+        Assert.Equal(3, board.greenGemsToCollect);
+        Assert.Equal(6, board.yellowGemsToCollect);
+
+        for (int i = 0; i < 2; i++)
+        {
+            SetBoard(With(NoMatch5, 4, "22224"));
+            scene.Tap(1, 0);
+        }
+
+        Assert.Equal(0, board.greenGemsToCollect);
+        Assert.Equal(2, board.numberOfTargetsToCollect);
+        Assert.Equal("", board.questTargetText[0].text);
+    }
+
+    [Theory]
+    [InlineData(0, 0, 3)]
+    [InlineData(0, 3, 5)]
+    public void BombAtAnEdgeTurnsOnlyCellsOnTheBoardToStone(int x, int y, int stones)
+    {
+        scene.StartGame(GameMode.Arcade);
+        SetBoard(Put(With(Spare6, 0, "111454"), x, y, 'B'));
+        board.gemsOnBoard[x, y].bombCounter = 1;
+
+        scene.Tap(1, 5);
+
+        Assert.Equal(stones, Count(g => g.gemType == GemType.stone));
+    }
+
+    [Fact]
+    public void SavedBoardOfTheWrongSizeIsNotLoaded()
+    {
+        PlayerPrefs.SetString("savedGame", "{\"gameMode\":0,\"score\":50,\"gems\":[{\"xCoord\":0,\"yCoord\":0,\"gemColor\":1}]}");
+
+        scene.StartGame(GameMode.Classic);
+
+        Assert.Equal(0, Count(g => g != null));
+    }
+
+    [Fact]
+    public void ProgressBarLightsStarsAtThirtySixtyAndNinetyPercentOfTheTopScore()
+    {
+        PlayQuest(1);
+
+        // Four yellows score 12; quest 1's top score is 150, so stars light at 45, 90 and 135.
+        int[,] startAndStars = { { 32, 0 }, { 33, 1 }, { 77, 1 }, { 78, 2 }, { 122, 2 }, { 123, 3 } };
+
+        for (int i = 0; i < startAndStars.GetLength(0); i++)
+        {
+            board.score = startAndStars[i, 0];
+            SetBoard(With(NoMatch5, 4, "33345"));
+            scene.Tap(1, 0);
+
+            Assert.Equal(startAndStars[i, 1], board.questStars.Count(star => star.activeSelf));
+        }
+    }
+}
