@@ -193,7 +193,8 @@ public class HammerController : MonoBehaviour
             for (int j = 0; j < BoardController.instance.gridHeigth; j++)
             {
                 if (BoardController.instance.gemsOnBoard[i, j].gemType == GemType.bomb ||
-                    BoardController.instance.gemsOnBoard[i, j].gemType == GemType.coinPouch)
+                    BoardController.instance.gemsOnBoard[i, j].gemType == GemType.coinPouch ||
+                    BoardController.instance.gemsOnBoard[i, j].gemType == GemType.gemStone)
                 {
                     BoardController.instance.gridManagers2D[i, j].coll.enabled = true;
                 }

@@ -96,4 +96,18 @@ public class RuleTests : GameTest
             Assert.Equal(startAndStars[i, 1], board.questStars.Count(star => star.activeSelf));
         }
     }
+
+    [Fact]
+    public void HammerReachesACellThatAGemStoneHasLeft()
+    {
+        scene.StartGame(GameMode.Classic);
+        board.totalCoinCount = 2000;
+        SetBoard(Put(Spare5, 2, 4, 'G'));
+
+        scene.Hammer(2, 0);
+        scene.Hammer(2, 4);
+
+        Assert.Equal(1000, board.hammerPrice);
+        Assert.Equal(1250, board.totalCoinCount);
+    }
 }
