@@ -305,15 +305,15 @@ public static class Program
                 }
             }
 
-            if (menu.currentPopup != "")
-            {
-                text.Append("\npopup: " + menu.currentPopup);
-            }
-
             if (!board.gameInProgress && menu.currentPopup != "GetMoves" && menu.currentPopup != "Shuffle")
             {
                 text.Append("\ngame over | coins earned " + board.currentCoinCount + (board.highScoreAchieved ? " | new best score" : "") + (board.highStarCountAchieved ? " | new best star count" : ""));
             }
+        }
+
+        if (menu.currentPopup != "")
+        {
+            text.Append("\npopup: " + menu.currentPopup);
         }
 
         foreach (string post in scene.services.posted.Skip(postsShown))

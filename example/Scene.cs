@@ -207,8 +207,8 @@ public class Scene
 
     /// <summary>
     /// Gives each inspector reference of the script that is still unset a blank object of its own:
-    /// a child object (hidden until the script shows it), a child carrying the component, a blank
-    /// clip, or an empty list. References to the game's own scripts stay unset.
+    /// a child object (hidden until the script shows it), a child's transform, a child carrying the
+    /// component, a blank clip, or an empty list. References to the game's own scripts stay unset.
     /// </summary>
     private static T Fill<T>(T script) where T : MonoBehaviour
     {
@@ -241,6 +241,11 @@ public class Scene
         if (type == typeof(GameObject))
         {
             return Child(owner.gameObject, name, false);
+        }
+
+        if (type == typeof(Transform))
+        {
+            return Child(owner.gameObject, name).transform;
         }
 
         if (type == typeof(AudioClip))
