@@ -44,7 +44,10 @@ public abstract class GameTest : IDisposable
     {
         EngineLoop.UnloadScene();
         UnityEngine.Purchasing.StandInStore.approvePurchases = false;
-        Directory.Delete(folder, true);
+        if (Directory.Exists(folder))
+        {
+            Directory.Delete(folder, true);
+        }
     }
 
     protected void PlayQuest(int levelNo)

@@ -1,4 +1,4 @@
-// Stand-in for the engine's platform services that the game's scripts use: PlayerPrefs (kept in a
+// Stand-in for the engine's platform services that the game's scripts use: PlayerPrefs (saved to a
 // file under Application.persistentDataPath, so values outlive the process), JsonUtility over public
 // fields (through System.Text.Json), Debug.Log and Application.
 using System;
@@ -95,21 +95,19 @@ namespace UnityEngine
             SetString(key, value.ToString());
         }
 
-        /// <summary>
-        /// Every change is written at once, so nothing is lost when the process ends.
-        /// </summary>
         public static void SetString(string key, string value)
         {
             Values[key] = value;
-            Save();
         }
 
         public static void DeleteKey(string key)
         {
             Values.Remove(key);
-            Save();
         }
 
+        /// <summary>
+        /// Writes the values to the file, where the next process finds them.
+        /// </summary>
         public static void Save()
         {
             Directory.CreateDirectory(Application.persistentDataPath);
