@@ -269,7 +269,7 @@ namespace UnityEngine
                 }
 
                 behaviours.Remove(behaviour);
-                routines.RemoveAll(r => ReferenceEquals(r.owner, behaviour));
+                StopRoutines(behaviour);
                 invokes.RemoveAll(i => ReferenceEquals(i.owner, behaviour));
             }
 
