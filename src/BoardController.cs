@@ -1585,9 +1585,7 @@ public class BoardController : MonoBehaviour
 
     public void UpdateStarCount(int numStarsCollected)
     {
-        // Tests the field rather than the argument. Both carry the same count when ExplodeGems
-        // calls this.
-        if (numberOfStarsCollected > 0)
+        if (numStarsCollected > 0)
         {
             starCount += numStarsCollected;
 

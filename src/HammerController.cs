@@ -240,13 +240,13 @@ public class HammerController : MonoBehaviour
         hammerImage.SetActive(true);
         hammerAnimator.Play("HammerAppear");
         gem.gemImage.SetActive(true);
-        BoardController.instance.CollectGem(gem);
-        BoardController.instance.UpdateCoinCount();
-
         if (gem.gemColor == BoardController.instance.numberOfColors)
         {
             BoardController.instance.UpdateStarCount(1);
         }
+
+        BoardController.instance.CollectGem(gem);
+        BoardController.instance.UpdateCoinCount();
 
         gridCellToDrop = transform.parent.gameObject;
         isDropped = false;

@@ -109,6 +109,7 @@ public class MenuController : MonoBehaviour
 
     /// <summary>
     /// Buys extraMoves moves for extraMovePrice coins; without enough coins the offer stays open.
+    /// The board is checked again, so a board without a group is shuffled.
     /// </summary>
     public void BuyExtraMoves()
     {
@@ -125,6 +126,7 @@ public class MenuController : MonoBehaviour
             SaveLoadManager.SetPlayerInfo();
 
             ResumeGame(board.popupGetMoves);
+            board.checkBoard = true;
         }
     }
 

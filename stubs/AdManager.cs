@@ -1,5 +1,5 @@
 // Stand-in for the game's ad manager (an ad service, not rebuilt): no ad is shown. It keeps whether
-// a banner would show, and no rewarded ad is ready unless a test says so.
+// a banner would show, and a rewarded ad is always ready unless a test switches rewardedAdReady off.
 using UnityEngine;
 
 public class AdManager : MonoBehaviour
@@ -7,7 +7,7 @@ public class AdManager : MonoBehaviour
     public static AdManager instance;
 
     public bool bannerShowing;
-    public bool rewardedAdReady;
+    public bool rewardedAdReady = true;
 
     void Awake()
     {

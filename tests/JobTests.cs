@@ -42,7 +42,6 @@ public class JobTests : GameTest
     public void ClassicWithoutMatchOffersShuffleThenEndsWithCoinsAndRecords()
     {
         scene.StartGame(GameMode.Classic);
-        scene.ads.rewardedAdReady = true;
         SetBoard(NoMatch5);
         board.score = 1234;
         board.checkBoard = true;
@@ -123,9 +122,11 @@ public class JobTests : GameTest
         Assert.Equal("GetMoves", scene.menu.currentPopup);
 
         board.totalCoinCount = 600;
+        SetBoard(NoMatch5);
         scene.menu.BuyExtraMoves();
         scene.Settle();
 
+        Assert.True(board.ThereIsMatch());
         Assert.True(board.gameInProgress);
         Assert.Equal("5", board.moveCountText.text);
         Assert.Equal(100, board.totalCoinCount);
@@ -142,7 +143,7 @@ public class JobTests : GameTest
     }
 
     [Fact]
-    public void HammerCollectsTheGemUnderItForItsPriceWhichDoubles()
+    public void HammerCollectsTheGemUnderItForItsPriceWhichDoublesAndCountsAStar()
     {
         scene.StartGame(GameMode.Classic);
         board.totalCoinCount = 1000;
@@ -154,6 +155,13 @@ public class JobTests : GameTest
         Assert.Same(above, board.gemsOnBoard[2, 2]);
         Assert.Equal(750, board.totalCoinCount);
         Assert.Equal(500, board.hammerPrice);
+        Assert.Equal(0, board.starCount);
+
+        SetBoard(Put(Spare5, 0, 0, '6'));
+        scene.Hammer(0, 0);
+
+        Assert.Equal(1, board.starCount);
+        Assert.Equal(250, board.totalCoinCount);
 
         scene.HammerTap();
 
@@ -206,6 +214,7 @@ public class JobTests : GameTest
         Assert.Equal(colours, board.gemsOnBoard.Cast<GemManager>().Select(g => g.gemColor));
         Assert.Equal(new[] { 120, 4, 500 }, new[] { board.score, board.starCount, board.hammerPrice });
 
+        scene.ads.rewardedAdReady = false;
         SetBoard(NoMatch5);
         board.checkBoard = true;
         scene.Settle();
@@ -299,6 +308,10 @@ public class JobTests : GameTest
         board.score = 1000;
         board.checkBoard = true;
         scene.Settle();
+        scene.menu.ClosePopup();
+        scene.Settle();
+
+        Assert.Equal("GameOver", scene.menu.currentPopup);
 
         board.DoubleCoins();
         scene.Settle();
@@ -321,6 +334,7 @@ public class JobTests : GameTest
     [Fact]
     public void GameServicesGetHighScoresAndTheFiveStarAchievement()
     {
+        scene.ads.rewardedAdReady = false;
         scene.StartGame(GameMode.Classic);
         SetBoard(With(NoMatch5, 4, "66666"));
         scene.Tap(0, 0);

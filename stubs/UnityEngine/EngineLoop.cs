@@ -7,7 +7,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.ExceptionServices;
 
 namespace UnityEngine
 {
@@ -179,7 +178,8 @@ namespace UnityEngine
 
         /// <summary>
         /// Calls a method by name, private ones included, with no argument or the one given; an
-        /// object without that method is skipped.
+        /// object without that method is skipped. An exception the method throws is logged, and
+        /// the frame goes on, as in the engine.
         /// </summary>
         internal static object Call(MonoBehaviour behaviour, string methodName, object value)
         {
@@ -195,7 +195,8 @@ namespace UnityEngine
                     }
                     catch (TargetInvocationException e)
                     {
-                        ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+                        Debug.LogException(e.InnerException);
+                        return null;
                     }
                 }
             }
@@ -212,7 +213,20 @@ namespace UnityEngine
 
         private static void Advance(Routine routine)
         {
-            if (!routine.body.MoveNext())
+            // A coroutine that throws ends there; the exception is logged and the frame goes on.
+            bool more;
+
+            try
+            {
+                more = routine.body.MoveNext();
+            }
+            catch (Exception e)
+            {
+                Debug.LogException(e);
+                more = false;
+            }
+
+            if (!more)
             {
                 routines.Remove(routine);
                 return;
