@@ -50,6 +50,16 @@ public abstract class GameTest : IDisposable
         }
     }
 
+    /// <summary>
+    /// Leaves a board with no group on it and lets the game check it.
+    /// </summary>
+    protected void LeaveNoGroup()
+    {
+        SetBoard(NoMatch5);
+        board.checkBoard = true;
+        scene.Settle();
+    }
+
     protected void PlayQuest(int levelNo)
     {
         scene.OpenMap();

@@ -42,10 +42,8 @@ public class JobTests : GameTest
     public void ClassicWithoutMatchOffersShuffleThenEndsWithCoinsAndRecords()
     {
         scene.StartGame(GameMode.Classic);
-        SetBoard(NoMatch5);
         board.score = 1234;
-        board.checkBoard = true;
-        scene.Settle();
+        LeaveNoGroup();
 
         Assert.Equal("Shuffle", scene.menu.currentPopup);
         Assert.Equal(0, board.totalCoinCount);
@@ -56,9 +54,7 @@ public class JobTests : GameTest
         Assert.True(board.gameInProgress);
         Assert.True(board.ThereIsMatch());
 
-        SetBoard(NoMatch5);
-        board.checkBoard = true;
-        scene.Settle();
+        LeaveNoGroup();
 
         Assert.False(board.gameInProgress);
         Assert.Equal("GameOver", scene.menu.currentPopup);
@@ -215,9 +211,7 @@ public class JobTests : GameTest
         Assert.Equal(new[] { 120, 4, 500 }, new[] { board.score, board.starCount, board.hammerPrice });
 
         scene.ads.rewardedAdReady = false;
-        SetBoard(NoMatch5);
-        board.checkBoard = true;
-        scene.Settle();
+        LeaveNoGroup();
         EngineLoop.SendMessageToAll("OnApplicationPause", true);
         Restart();
         scene.StartGame(GameMode.Classic);
@@ -304,10 +298,8 @@ public class JobTests : GameTest
     public void DoubleCoinsAddsTheEarnedCoinsOnceMore()
     {
         scene.StartGame(GameMode.Classic);
-        SetBoard(NoMatch5);
         board.score = 1000;
-        board.checkBoard = true;
-        scene.Settle();
+        LeaveNoGroup();
         scene.menu.ClosePopup();
         scene.Settle();
 
@@ -341,9 +333,7 @@ public class JobTests : GameTest
 
         Assert.Contains("achievement ACHIEVEMENT_ID_COLLECT_5_STARS", scene.services.posted);
 
-        SetBoard(NoMatch5);
-        board.checkBoard = true;
-        scene.Settle();
+        LeaveNoGroup();
 
         Assert.Contains("classic score 37", scene.services.posted);
         Assert.Contains("classic stars 5", scene.services.posted);
