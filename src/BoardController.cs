@@ -1146,18 +1146,18 @@ public class BoardController : MonoBehaviour
                 int firstIndex = UnityEngine.Random.Range(0, maxIndex);
                 int secondIndex = UnityEngine.Random.Range(0, maxIndex);
 
-                // Decodes a flat index as (index / gridWidth, index % gridHeigth). This reaches
-                // every cell exactly once only when gridWidth equals gridHeigth. On a 5x5 board,
-                // index 13 is cell (2, 3) and index 24 is cell (4, 4).
-                if (tempGemsOnBoard[firstIndex / gridWidth, firstIndex % (gridHeigth)].gemType == GemType.regular &&
-                    tempGemsOnBoard[firstIndex / gridWidth, firstIndex % (gridHeigth)].gemColor != numberOfColors &&
-                    tempGemsOnBoard[secondIndex / gridWidth, secondIndex % (gridHeigth)].gemType == GemType.regular &&
-                    tempGemsOnBoard[secondIndex / gridWidth, secondIndex % (gridHeigth)].gemColor != numberOfColors)
+                // Decodes a flat index as (index / gridHeigth, index % gridHeigth), which reaches
+                // every cell exactly once. On a 5x5 board, index 13 is cell (2, 3) and index 24 is
+                // cell (4, 4).
+                if (tempGemsOnBoard[firstIndex / gridHeigth, firstIndex % (gridHeigth)].gemType == GemType.regular &&
+                    tempGemsOnBoard[firstIndex / gridHeigth, firstIndex % (gridHeigth)].gemColor != numberOfColors &&
+                    tempGemsOnBoard[secondIndex / gridHeigth, secondIndex % (gridHeigth)].gemType == GemType.regular &&
+                    tempGemsOnBoard[secondIndex / gridHeigth, secondIndex % (gridHeigth)].gemColor != numberOfColors)
                 {
 
-                    tempGem = tempGemsOnBoard[firstIndex / gridWidth, firstIndex % (gridHeigth)];
-                    tempGemsOnBoard[firstIndex / gridWidth, firstIndex % (gridHeigth)] = tempGemsOnBoard[secondIndex / gridWidth, secondIndex % (gridHeigth)];
-                    tempGemsOnBoard[secondIndex / gridWidth, secondIndex % (gridHeigth)] = tempGem;
+                    tempGem = tempGemsOnBoard[firstIndex / gridHeigth, firstIndex % (gridHeigth)];
+                    tempGemsOnBoard[firstIndex / gridHeigth, firstIndex % (gridHeigth)] = tempGemsOnBoard[secondIndex / gridHeigth, secondIndex % (gridHeigth)];
+                    tempGemsOnBoard[secondIndex / gridHeigth, secondIndex % (gridHeigth)] = tempGem;
 
                     if (UnityEngine.Random.value < 0.05f)
                     {
@@ -2365,7 +2365,11 @@ public class BoardController : MonoBehaviour
                     questLevel += 1;
                 }
 
-                questStarCounts[currentQuest - 1] = questStarCount;
+                // A replay keeps the quest's best star count.
+                if (questStarCount > questStarCounts[currentQuest - 1])
+                {
+                    questStarCounts[currentQuest - 1] = questStarCount;
+                }
 
                 SaveLoadManager.ClearGameData();
                 OpenPopup_QuestCompleted();

@@ -335,6 +335,7 @@ public class GemManager : MonoBehaviour {
 			if (gemType != GemType.regular) {
 				gemType = GemType.regular;
 				bomb.SetActive(false);
+				bombFuse.SetActive(false);
 				stone.SetActive(false);
 				coinPouch.SetActive(false);
 				gemStone.SetActive(false);

@@ -139,7 +139,8 @@ public class GridManager : MonoBehaviour
             // colorIndex + 1 stays in range here because this branch only runs when colorIndex <
             // numberOfColors - 1.
             endColor = gemPlaceHolderColor[colorIndex + 1];
-            StartCoroutine(ChangeColor(lerpDuration));
+            // The fade takes as long as the plain gem's move, which is set below.
+            StartCoroutine(ChangeColor(0.2f));
         }
         else if (colorIndex == BoardController.instance.numberOfColors - 1)
         {
@@ -209,7 +210,7 @@ public class GridManager : MonoBehaviour
         if (starGemPlaceHolder.activeSelf)
         {
             starCollectFX.Play();
-            startingSize = questItemPlaceHolder.transform.localScale;
+            startingSize = gemPlaceHolder.transform.localScale;
             endSize = startingSize * 0.75f;
             bendingVector = Vector3.right;
 
@@ -279,7 +280,8 @@ public class GridManager : MonoBehaviour
     {
         obj.SetActive(true);
         float timeStartedLerping = Time.time;
-        startingPos = obj.transform.position;
+        // Each coin runs its own copy of this at once, so each keeps its own start.
+        Vector3 startingPos = obj.transform.position;
         // Coins fly at z = -4, a different depth from the gem and quest placeholders at -2.
         endPos.z = -4;
         bendingVector = Vector3.right;

@@ -30,12 +30,15 @@ public class JobTests : GameTest
     {
         scene.StartGame(GameMode.Classic);
         SetBoard(With(NoMatch5, 4, "66645"));
+        Transform[] placeHolders = board.gridManagers2D.Cast<GridManager>().Select(c => c.gemPlaceHolder.transform).ToArray();
+        placeHolders.ToList().ForEach(t => t.localScale = new Vector3(0.8f, 0.8f, 1));
 
         scene.Tap(0, 0);
 
         Assert.Equal(3, board.starCount);
         Assert.Equal("3", board.starCountText.text);
         Assert.Equal(0, Count(g => g.gemColor == 6));
+        Assert.All(placeHolders, t => Assert.Equal(new Vector3(0.8f, 0.8f, 1), t.localScale));
     }
 
     [Fact]
@@ -68,10 +71,20 @@ public class JobTests : GameTest
     {
         scene.StartGame(GameMode.Arcade);
         SetBoard(Put(With(Spare6, 5, "111451"), 0, 1, 'C'));
+        GameObject[] coins = board.gridManagers2D[0, 0].coins;
+        for (int i = 0; i < coins.Length; i++)
+        {
+            coins[i].transform.localPosition = new Vector3(0.1f * i, 0, 0);
+        }
+
         scene.Tap(1, 0);
 
         Assert.Equal(50, board.totalCoinCount);
         Assert.Equal(0, Count(g => g.gemType == GemType.coinPouch));
+        for (int i = 0; i < coins.Length; i++)
+        {
+            Assert.Equal(0.1f * i, coins[i].transform.localPosition.x, 0.001f);
+        }
 
         SetBoard(Put(With(Spare6, 0, "111454"), 3, 3, 'B'));
         board.gemsOnBoard[3, 3].bombCounter = 1;
@@ -89,7 +102,7 @@ public class JobTests : GameTest
     }
 
     [Fact]
-    public void QuestWonAddsLeftMovesLightsStarsAndAdvancesTheLevel()
+    public void QuestWonAddsLeftMovesLightsStarsAdvancesTheLevelAndKeepsTheBestStars()
     {
         PlayQuest(1);
         SetBoard(With(NoMatch5, 4, "11111"));
@@ -105,6 +118,15 @@ public class JobTests : GameTest
         Assert.Equal(3, board.questStarCounts[0]);
         Assert.Equal("3,0,0,0", PlayerPrefs.GetString("questStarCounts"));
         Assert.Empty(board.moveCounter.transform.Cast<Transform>());
+
+        Restart();
+        PlayQuest(1);
+        board.moveCount = 1;
+        SetBoard(With(NoMatch5, 4, "11111"));
+        scene.Tap(2, 0);
+
+        Assert.Equal("QuestCompleted", scene.menu.currentPopup);
+        Assert.Equal("3,0,0,0", PlayerPrefs.GetString("questStarCounts"));
     }
 
     [Fact]
