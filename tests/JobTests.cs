@@ -31,7 +31,10 @@ public class JobTests : GameTest
         scene.StartGame(GameMode.Classic);
         SetBoard(With(NoMatch5, 4, "66645"));
         Transform[] placeHolders = board.gridManagers2D.Cast<GridManager>().Select(c => c.gemPlaceHolder.transform).ToArray();
-        placeHolders.ToList().ForEach(t => t.localScale = new Vector3(0.8f, 0.8f, 1));
+        foreach (Transform placeHolder in placeHolders)
+        {
+            placeHolder.localScale = new Vector3(0.8f, 0.8f, 1);
+        }
 
         scene.Tap(0, 0);
 
