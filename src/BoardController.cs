@@ -772,11 +772,11 @@ public class BoardController : MonoBehaviour
                 {
                     if (gridWidth == standardBoardGridWidth)
                     {
-                        newGrid = Instantiate(gridPrerab_Large, new Vector3(posX, posY, 0f), Quaternion.identity) as GameObject;
+                        newGrid = Instantiate(gridPrerab_Large, new Vector3(posX, posY, 0f), Quaternion.identity);
                     }
                     else
                     {
-                        newGrid = Instantiate(gridPrefab, new Vector3(posX, posY, 0f), Quaternion.identity) as GameObject;
+                        newGrid = Instantiate(gridPrefab, new Vector3(posX, posY, 0f), Quaternion.identity);
                     }
 
                     newGrid.name = "Grid_" + x + "_" + y;
@@ -1699,7 +1699,7 @@ public class BoardController : MonoBehaviour
     {
         // Fills the bar in proportion to questTopScore, capped at full width once the score passes
         // the top score.
-        questProgressBarScale = (float)score / (float)questTopScore;
+        questProgressBarScale = (float)score / questTopScore;
 
         if (questProgressBarScale > 1f)
         {

@@ -52,7 +52,7 @@ public class HammerController : MonoBehaviour
             if (BoardController.instance.gameInProgress)
             {
                 lastTapTime = currentTapTime;
-                currentTapTime = UnityEngine.Time.time;
+                currentTapTime = Time.time;
 
                 if (currentTapTime - lastTapTime < 1)
                 {
