@@ -596,10 +596,8 @@ public class BoardController : MonoBehaviour
                 questGems[5] = questLevelToPlay.gemColumnsToGenerate_6;
             }
 
-            questTargets = new Target[questLevelToPlay.targetTypes.Length];
             questTargets = questLevelToPlay.targetTypes;
 
-            questTargetValues = new int[questLevelToPlay.targetValues.Length];
             questTargetValues = questLevelToPlay.targetValues;
 
             // Quest numbers start at 1, while the score and star lists start at index 0.
@@ -764,8 +762,8 @@ public class BoardController : MonoBehaviour
                 {
                     // Six-wide boards use 1-unit cells. Column 5 sits at -2.54 + 5 + 0.075 =
                     // 2.535.
-                    posX = startPosition.x + (x) + (spaceBetweenRows * x);
-                    posY = startPosition.y + (y) + (spaceBetweenColumns * y);
+                    posX = startPosition.x + x + (spaceBetweenRows * x);
+                    posY = startPosition.y + y + (spaceBetweenColumns * y);
                 }
 
                 if (y < gridHeigth)
@@ -1149,15 +1147,15 @@ public class BoardController : MonoBehaviour
                 // Decodes a flat index as (index / gridHeigth, index % gridHeigth), which reaches
                 // every cell exactly once. On a 5x5 board, index 13 is cell (2, 3) and index 24 is
                 // cell (4, 4).
-                if (tempGemsOnBoard[firstIndex / gridHeigth, firstIndex % (gridHeigth)].gemType == GemType.regular &&
-                    tempGemsOnBoard[firstIndex / gridHeigth, firstIndex % (gridHeigth)].gemColor != numberOfColors &&
-                    tempGemsOnBoard[secondIndex / gridHeigth, secondIndex % (gridHeigth)].gemType == GemType.regular &&
-                    tempGemsOnBoard[secondIndex / gridHeigth, secondIndex % (gridHeigth)].gemColor != numberOfColors)
+                if (tempGemsOnBoard[firstIndex / gridHeigth, firstIndex % gridHeigth].gemType == GemType.regular &&
+                    tempGemsOnBoard[firstIndex / gridHeigth, firstIndex % gridHeigth].gemColor != numberOfColors &&
+                    tempGemsOnBoard[secondIndex / gridHeigth, secondIndex % gridHeigth].gemType == GemType.regular &&
+                    tempGemsOnBoard[secondIndex / gridHeigth, secondIndex % gridHeigth].gemColor != numberOfColors)
                 {
 
-                    tempGem = tempGemsOnBoard[firstIndex / gridHeigth, firstIndex % (gridHeigth)];
-                    tempGemsOnBoard[firstIndex / gridHeigth, firstIndex % (gridHeigth)] = tempGemsOnBoard[secondIndex / gridHeigth, secondIndex % (gridHeigth)];
-                    tempGemsOnBoard[secondIndex / gridHeigth, secondIndex % (gridHeigth)] = tempGem;
+                    tempGem = tempGemsOnBoard[firstIndex / gridHeigth, firstIndex % gridHeigth];
+                    tempGemsOnBoard[firstIndex / gridHeigth, firstIndex % gridHeigth] = tempGemsOnBoard[secondIndex / gridHeigth, secondIndex % gridHeigth];
+                    tempGemsOnBoard[secondIndex / gridHeigth, secondIndex % gridHeigth] = tempGem;
 
                     if (UnityEngine.Random.value < 0.05f)
                     {
@@ -2004,9 +2002,7 @@ public class BoardController : MonoBehaviour
         }
 
         int random = UnityEngine.Random.Range(0, availableColumns.Count);
-        int chosenColumn = availableColumns[random];
-
-        return chosenColumn;
+        return availableColumns[random];
     }
 
     /// <summary>
@@ -2513,11 +2509,9 @@ public class BoardController : MonoBehaviour
             // mismatch is logged and the board is not filled.
             if (savedGems.Count == gridWidth * gridHeigth)
             {
-                Gem gem = new Gem();
-
                 for (int i = 0; i < savedGems.Count; i++)
                 {
-                    gem = savedGems[i];
+                    Gem gem = savedGems[i];
 
                     GameObject pooledGem;
 
@@ -2567,7 +2561,7 @@ public class BoardController : MonoBehaviour
                         gemManager.bomb.SetActive(true);
                         // The bomb and coin pouch counters are restored one higher than the saved
                         // value.
-                        gemManager.bombCounter = (gem.bombCounter) + 1;
+                        gemManager.bombCounter = gem.bombCounter + 1;
                         gemManager.UpdateBombCounter();
 
                         thereIsBomb = true;
@@ -2578,7 +2572,7 @@ public class BoardController : MonoBehaviour
                     {
                         gemManager.regularGem.SetActive(false);
                         gemManager.coinPouch.SetActive(true);
-                        gemManager.coinPouchCounter = (gem.coinPouchCounter + 1);
+                        gemManager.coinPouchCounter = gem.coinPouchCounter + 1;
                         gemManager.UpdateCoinPouchCounter();
 
                         thereIsCoinPouch = true;

@@ -119,9 +119,7 @@ public class GemManager : MonoBehaviour {
 
 		// Unity's integer Random.Range excludes the upper bound, so with 6 colors this yields 1 to
 		// 5 and never the top color or 0.
-		int randomColor = Random.Range(1, numberOfColors);
-
-		return randomColor;
+		return Random.Range(1, numberOfColors);
 	}
 
 	public int NewGemColorIndex() {

@@ -220,7 +220,7 @@ public class GridManager : MonoBehaviour
                 // sin(t·π) is 0 at both ends and 1 at t = 0.5. The path therefore starts and ends
                 // on the straight line but bows 1 unit right at mid-flight. Clamp01 keeps a late
                 // frame from pushing the curve past the end.
-                currentPos.x += bendingVector.x * Mathf.Sin(Mathf.Clamp01(((Time.time - timeStartedLerping) / moveTime)) * Mathf.PI);
+                currentPos.x += bendingVector.x * Mathf.Sin(Mathf.Clamp01((Time.time - timeStartedLerping) / moveTime) * Mathf.PI);
                 currentPos.y += bendingVector.y * Mathf.Sin(Mathf.Clamp01((Time.time - timeStartedLerping) / moveTime) * Mathf.PI);
                 currentPos.z += bendingVector.z * Mathf.Sin(Mathf.Clamp01((Time.time - timeStartedLerping) / moveTime) * Mathf.PI);
                 gemPlaceHolder.transform.position = currentPos;
@@ -288,7 +288,7 @@ public class GridManager : MonoBehaviour
         while (Time.time - timeStartedLerping < moveTime)
         {
             currentPos = Vector3.Lerp(startingPos, endPos, (Time.time - timeStartedLerping) / moveTime);
-            currentPos.x += bendingVector.x * Mathf.Sin(Mathf.Clamp01(((Time.time - timeStartedLerping) / moveTime)) * Mathf.PI);
+            currentPos.x += bendingVector.x * Mathf.Sin(Mathf.Clamp01((Time.time - timeStartedLerping) / moveTime) * Mathf.PI);
             currentPos.y += bendingVector.y * Mathf.Sin(Mathf.Clamp01((Time.time - timeStartedLerping) / moveTime) * Mathf.PI);
             currentPos.z += bendingVector.z * Mathf.Sin(Mathf.Clamp01((Time.time - timeStartedLerping) / moveTime) * Mathf.PI);
             obj.transform.position = currentPos;
@@ -361,12 +361,9 @@ public class GridManager : MonoBehaviour
     }
     void PlaySoundFX(AudioClip clip)
     {
-        {
-            // The cell has one source, so a new clip cuts off whatever this cell was still
-            // playing.
-            fxSource.clip = clip;
-            fxSource.Play();
-        }
+        // The cell has one source, so a new clip cuts off whatever this cell was still playing.
+        fxSource.clip = clip;
+        fxSource.Play();
     }
 
     public void PlayItemDisappearSound()

@@ -14,10 +14,9 @@ public class MapLevelDisplayManager : MonoBehaviour
         {
             TextMeshPro levelText;
             MapLevelTapManager levelTapManager;
-            GameObject [] levelStars = new GameObject[3];
-
-            GameObject levelActiveIndicator = null;
-            GameObject currentLevelIndicator = null;
+            GameObject[] levelStars;
+            GameObject levelActiveIndicator;
+            GameObject currentLevelIndicator;
 
             GetLevelUIReferences(out levelText, out levelTapManager, out levelStars, out levelActiveIndicator, out currentLevelIndicator);
 
@@ -42,11 +41,11 @@ public class MapLevelDisplayManager : MonoBehaviour
             }
 
             // set active status for player-earned level stars
-            if (BoardController.instance.questStarCounts[(levelNo - 1)] > 0)
+            if (BoardController.instance.questStarCounts[levelNo - 1] > 0)
             {
                 // questStarCounts is zero-based while levels start at 1, so level 1 reads index 0.
                 // Stars light in order, so a count of 2 shows Star1 and Star2.
-                for (int i = 0; i < BoardController.instance.questStarCounts[(levelNo - 1)]; i++)
+                for (int i = 0; i < BoardController.instance.questStarCounts[levelNo - 1]; i++)
                 {
                     // A star child missing its tag leaves a null slot, which is skipped.
                     if (levelStars[i] != null)
@@ -63,8 +62,6 @@ public class MapLevelDisplayManager : MonoBehaviour
     /// </summary>
     private void GetLevelUIReferences(out TextMeshPro levelText, out MapLevelTapManager levelTapManager, out GameObject[] levelStars, out GameObject levelActiveIndicator, out GameObject currentLevelIndicator)
     {
-        levelText = null;
-        levelTapManager = null;
         levelStars = new GameObject[3];
         levelActiveIndicator = null;
         currentLevelIndicator = null;
@@ -72,9 +69,8 @@ public class MapLevelDisplayManager : MonoBehaviour
         levelText = GetComponentInChildren<TextMeshPro>(true);
         levelTapManager = GetComponentInChildren<MapLevelTapManager>(true);
         
-        Transform[] childTransforms;
         // Passing true includes inactive children, so hidden indicators and stars are still found.
-        childTransforms = GetComponentsInChildren<Transform>(true);
+        Transform[] childTransforms = GetComponentsInChildren<Transform>(true);
 
         // If several children share a tag, the last one found wins.
         for (int i = 0; i < childTransforms.Length; i++)
