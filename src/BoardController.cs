@@ -591,7 +591,7 @@ public class BoardController : MonoBehaviour
             questGems[3] = questLevelToPlay.gemColumnsToGenerate_4;
             questGems[4] = questLevelToPlay.gemColumnsToGenerate_5;
 
-            if (gridWidth == 6)
+            if (gridWidth == largeBoardGridWidth)
             {
                 questGems[5] = questLevelToPlay.gemColumnsToGenerate_6;
             }
@@ -609,7 +609,7 @@ public class BoardController : MonoBehaviour
 
             numberOfTargetsToCollect = questTargets.Length;
 
-            if (gridWidth == 5)
+            if (gridWidth == standardBoardGridWidth)
             {
                 startPosition = standardBoardStartPosition;
             }
@@ -1387,7 +1387,7 @@ public class BoardController : MonoBehaviour
 
             if (collectStarGem)
             {
-                if (g.gemColor == 6)
+                if (g.gemColor == numberOfColors)
                 {
                     starGemsToCollect--;
 
