@@ -91,7 +91,7 @@ public class BoardController : MonoBehaviour
     /// <summary>
     /// Chance out of 10 that a refill adds a bomb or coin pouch in Arcade: 2 means 20%.
     /// </summary>
-    private int survivalGameRandomnessRate = 2;
+    private int arcadeGameRandomnessRate = 2;
 
     public GemManager[,] gemsOnBoard;
     public List<GemManager>[] matchedGems;
@@ -562,7 +562,7 @@ public class BoardController : MonoBehaviour
             gridWidth = largeBoardGridWidth;
             gridHeigth = largeBoardGridHeigth;
 
-            randomnessRate = survivalGameRandomnessRate;
+            randomnessRate = arcadeGameRandomnessRate;
         }
         else if (GameController.instance.gameMode == GameMode.Quest)
         {
