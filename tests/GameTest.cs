@@ -51,11 +51,11 @@ public abstract class GameTest : IDisposable
     }
 
     /// <summary>
-    /// Leaves a board with no group on it and lets the game check it.
+    /// Leaves a board with no group on it, NoMatch5 unless rows are given, and lets the game check it.
     /// </summary>
-    protected void LeaveNoGroup()
+    protected void LeaveNoGroup(params string[] rows)
     {
-        SetBoard(NoMatch5);
+        SetBoard(rows.Length > 0 ? rows : NoMatch5);
         board.checkBoard = true;
         scene.Settle();
     }

@@ -75,11 +75,9 @@ public class RuleTests : GameTest
         scene.menu.questLevelHolder.quests[0].gridWidth = 6;
         scene.menu.questLevelHolder.quests[0].gemColumnsToGenerate_6 = new int[5];
         PlayQuest(1);
-        SetBoard("345123", "512345", "234512", "451234", "123451");
         GemManager[] lastColumn = Enumerable.Range(0, 5).Select(y => board.gemsOnBoard[5, y]).ToArray();
 
-        board.checkBoard = true;
-        scene.Settle();
+        LeaveNoGroup("345123", "512345", "234512", "451234", "123451");
 
         Assert.Equal(0, Count(g => g == null));
         Assert.True(board.ThereIsMatch());
