@@ -332,7 +332,9 @@ public class GridManager : MonoBehaviour
     IEnumerator MoveQuestItemPlaceHolder(Vector3 endPos, float moveTime)
     {
         float timeStartedLerping = Time.time;
-        startingPos = questItemPlaceHolder.transform.position;
+        // A gem that is also a quest item flies its gem placeholder from this cell at the same
+        // time, so this start is kept apart from that one's.
+        Vector3 startingPos = questItemPlaceHolder.transform.position;
         endPos.z = -2;
         startingSize = questItemPlaceHolder.transform.localScale;
         // Quest items shrink to half size on the way, then get full size and position back one

@@ -109,8 +109,15 @@ public class JobTests : GameTest
     {
         PlayQuest(1);
         SetBoard(With(NoMatch5, 4, "11111"));
+        GridManager[] cells = board.gridManagers2D.Cast<GridManager>().ToArray();
+        foreach (GridManager cell in cells)
+        {
+            cell.questItemPlaceHolder.transform.localPosition = new Vector3(0, 0.3f, 0);
+        }
 
         scene.Tap(2, 0);
+
+        Assert.All(cells, c => Assert.Equal(Vector3.zero, c.gemPlaceHolder.transform.localPosition));
 
         // Six blues score 9, then the 9 moves left add 150 / 10 each.
         Assert.Equal(9 + 9 * 15, board.score);
