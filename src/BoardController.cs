@@ -755,15 +755,15 @@ public class BoardController : MonoBehaviour
                     // Five-wide boards use 1.2-unit cells, and the start position centres them.
                     // Column 4 sits at -2.43 + 4.8 + 0.06 = 2.43, mirroring column 0. The spawn
                     // row sits at -3.23 + 6 + 0.075 = 2.845.
-                    posX = startPosition.x + (x * 1.2f) + (spaceBetweenRows * x);
-                    posY = startPosition.y + (y * 1.2f) + (spaceBetweenColumns * y);
+                    posX = startPosition.x + (x * 1.2f) + (spaceBetweenColumns * x);
+                    posY = startPosition.y + (y * 1.2f) + (spaceBetweenRows * y);
                 }
                 else
                 {
                     // Six-wide boards use 1-unit cells. Column 5 sits at -2.54 + 5 + 0.075 =
                     // 2.535.
-                    posX = startPosition.x + x + (spaceBetweenRows * x);
-                    posY = startPosition.y + y + (spaceBetweenColumns * y);
+                    posX = startPosition.x + x + (spaceBetweenColumns * x);
+                    posY = startPosition.y + y + (spaceBetweenRows * y);
                 }
 
                 if (y < gridHeigth)
