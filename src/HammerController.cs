@@ -20,7 +20,7 @@ public class HammerController : MonoBehaviour
 
     BoxCollider2D gridCollider;
     GameObject gridCell;
-    GridManager gM;
+    GridManager gridManager;
 
     WaitForSeconds hammerAnimationDelay = new WaitForSeconds(.7f);
     WaitForSeconds breakAnimationDelay = new WaitForSeconds(.3f);
@@ -109,8 +109,8 @@ public class HammerController : MonoBehaviour
         {
             isDropped = true;
             BoardController.instance.checkBoard = true;
-            gM = gridCellToDrop.GetComponent<GridManager>();
-            gem = gM.GemWithin();
+            gridManager = gridCellToDrop.GetComponent<GridManager>();
+            gem = gridManager.GemWithin();
             StartCoroutine(HitTheGem());
         }
         else ReturnToBase();
@@ -214,23 +214,23 @@ public class HammerController : MonoBehaviour
         if (gem.gemType == GemType.stone)
         {
             gem.hammered = true;
-            gM.stoneBreakFX.Play();
-            gM.PlayStoneBreakSound();
+            gridManager.stoneBreakFX.Play();
+            gridManager.PlayStoneBreakSound();
         }
         else
         {
-            gM.PlayItemBreakSound();
+            gridManager.PlayItemBreakSound();
 
             if (gem.gemColor < BoardController.instance.numberOfColors)
             {
-                gM.breakFX.startColor = gM.gemPlaceHolderColor[gem.gemColor];
+                gridManager.breakFX.startColor = gridManager.gemPlaceHolderColor[gem.gemColor];
             }
             else if (gem.gemColor == BoardController.instance.numberOfColors)
             {
-                gM.breakFX.startColor = gM.gemPlaceHolderColor[gem.gemColor - 2];
+                gridManager.breakFX.startColor = gridManager.gemPlaceHolderColor[gem.gemColor - 2];
             }
 
-            gM.breakFX.Play();
+            gridManager.breakFX.Play();
         }
 
         gem.gemImage.SetActive(false);
